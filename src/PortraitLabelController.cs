@@ -135,6 +135,8 @@ namespace PitchHUD
         /// </summary>
         private int _safetyTurn;
 
+        public PortraitLabelController(IntPtr ptr) : base(ptr) { }
+
         private void Start()
         {
             Instance = this;
