@@ -1326,6 +1326,11 @@ namespace PitchHUD
                         portraitImg.image = _faceCache[uid];
                         portraitImg.style.display = DisplayStyle.Flex;
                     }
+                    else if (!_faceCache.ContainsKey(uid) && !_notFound.Contains(uid))
+                    {
+                        // Made before the index was ready, so the face was never searched for.
+                        LoadFaceAsync(uid);
+                    }
                 }
                 else
                 {
