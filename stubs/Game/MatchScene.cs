@@ -40,10 +40,10 @@ public static unsafe class MatchScene
 {
     /// <summary>Where the game build that the stand-in plays keeps its match tick function.</summary>
     public const int TickFunctionOffset = 65047248;
-    public const int SimulationLead = 360;
-    public const float SimulationExtraMetres = 600f;
-    public const int SimulationExtraPasses = 6;
-    public const int SimulationExtraCompleted = 4;
+    private const int SimulationLead = 360;
+    private const float SimulationExtraMetres = 600f;
+    private const int SimulationExtraPasses = 6;
+    private const int SimulationExtraCompleted = 4;
 
     // Layout of the match object and its player records in that build.
     private const int TickOffset = 0x10;
@@ -96,7 +96,7 @@ public static unsafe class MatchScene
             });
         }
         _match = new Match(_copies) { name = "Match" };
-        SceneManager.RaiseLoaded(new Scene("Match"));
+        SceneManager.RaiseLoaded(new Scene());
     }
 
     public static void Leave()
@@ -113,7 +113,7 @@ public static unsafe class MatchScene
             Marshal.FreeHGlobal(copy);
         }
         _leftCopies = _copies;
-        SceneManager.RaiseUnloaded(new Scene("Match"));
+        SceneManager.RaiseUnloaded(new Scene());
     }
 
     internal static void Tick(IntPtr copy) => ((delegate* unmanaged[Cdecl]<IntPtr, void>)NativeCode.At(_tickFunction))(copy);

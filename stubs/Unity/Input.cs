@@ -46,20 +46,12 @@ public static class Input
     }
 }
 
+/// <summary>Nothing is drawn, so nothing reads a position.</summary>
 public struct Rect
 {
     public Rect(float x, float y, float width, float height)
     {
-        this.x = x;
-        this.y = y;
-        this.width = width;
-        this.height = height;
     }
-
-    public float x { get; }
-    public float y { get; }
-    public float width { get; }
-    public float height { get; }
 }
 
 public static class GUI

@@ -8,12 +8,6 @@ namespace UnityEngine.SceneManagement;
 
 public struct Scene
 {
-    public Scene(string name)
-    {
-        this.name = name;
-    }
-
-    public string name { get; }
 }
 
 public enum LoadSceneMode

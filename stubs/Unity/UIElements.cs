@@ -15,9 +15,9 @@ namespace UnityEngine.UIElements;
 public class VisualElement : Il2CppObjectBase
 {
     private readonly List<VisualElement> _children = new();
+    private VisualElement? _parent;
 
     public string name { get; set; } = string.Empty;
-    public VisualElement? parent { get; private set; }
     public int childCount => _children.Count;
     public Hierarchy hierarchy => new(this);
     public InlineStyle style { get; } = new();
@@ -28,13 +28,13 @@ public class VisualElement : Il2CppObjectBase
     {
         child.RemoveFromHierarchy();
         _children.Insert(index, child);
-        child.parent = this;
+        child._parent = this;
     }
 
     public void RemoveFromHierarchy()
     {
-        parent?._children.Remove(this);
-        parent = null;
+        _parent?._children.Remove(this);
+        _parent = null;
     }
 
     public readonly struct Hierarchy
