@@ -1321,15 +1321,17 @@ namespace PitchHUD
                             if (!_notFound.Contains(uid)) LoadFaceAsync(uid);
                         }
                     }
-                    else if (portraitImg.style.display == DisplayStyle.None && _faceCache.ContainsKey(uid))
+                    else if (_faceCache.ContainsKey(uid))
                     {
                         portraitImg.image = _faceCache[uid];
                         portraitImg.style.display = DisplayStyle.Flex;
                     }
-                    else if (!_faceCache.ContainsKey(uid) && !_notFound.Contains(uid))
+                    else
                     {
-                        // Made before the index was ready, so the face was never searched for.
-                        LoadFaceAsync(uid);
+                        // Made before the index was ready, so the face was never searched for, or
+                        // a reindex destroyed its texture: hidden until the face is found again.
+                        portraitImg.style.display = DisplayStyle.None;
+                        if (!_notFound.Contains(uid)) LoadFaceAsync(uid);
                     }
                 }
                 else

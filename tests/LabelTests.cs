@@ -18,6 +18,8 @@ public class LabelTests
     {
         using var game = new Game();
         Directory.CreateDirectory(Path.Combine(game.Faces, "club"));
+        File.Copy(Game.FacePng, Path.Combine(game.Faces, "1001.png"));
+        File.Copy(Game.FacePng, Path.Combine(game.Faces, "club", "1002.png"));
         game.Start();
         game.RunUntil(() => File.Exists(game.IndexPath));
         var index = File.ReadAllLines(game.IndexPath);
@@ -29,10 +31,21 @@ public class LabelTests
         game.RunUntil(() => game.Log.Contains("2 pastas vindas do cache"));
         Assert.Single(Regex.Matches(game.Log, Regex.Escape(game.Faces) + " pela primeira vez"));
 
+        game.LoadMatch(Game.Silva, Game.Costa);
+        game.RunUntil(() => game.Find<Image>(1001, "CustomPortrait_1001")?.image != null && game.Find<Image>(1002, "CustomPortrait_1002")?.image != null);
+
+        // During the match the folder changes to one with another picture for 1001 and none for 1002.
         string other = Path.Combine(game.Root, "other faces");
         Directory.CreateDirectory(other);
+        File.Copy(Path.Combine(Path.GetDirectoryName(Game.FacePng)!, "face-other.png"), Path.Combine(other, "1001.png"));
         game.EditConfig("FacesDirectory = " + game.Faces, "FacesDirectory = " + other);
         game.RunUntil(() => File.Exists(game.IndexPath) && File.ReadAllLines(game.IndexPath)[0] == other);
+        game.RunUntil(() => game.Find<Image>(1001, "CustomPortrait_1001")!.image!.width == 6);
+        var face = (Texture2D)game.Find<Image>(1001, "CustomPortrait_1001")!.image!;
+        Assert.True(face);
+        Assert.Equal((6, 8), (face.width, face.height));
+        Assert.Equal(DisplayStyle.Flex, game.Find(1001, "CustomPortrait_1001")!.style.display.value);
+        Assert.Equal(DisplayStyle.None, game.Find(1002, "CustomPortrait_1002")!.style.display.value);
     }
 
     /// <summary>The folder is set only once the label has its portrait, so the face comes after the index.</summary>
