@@ -98,7 +98,7 @@ namespace PitchHUD
         private float _nextMatchSearch;
         /// <summary>
         /// Guards against starting a second BuildDirectoryIndexAsync. Start and RequestReindex set
-        /// it, and the task's finally block clears it.
+        /// it, and the task's finally block clears it, or keeps it when it indexes a changed folder.
         /// </summary>
         private static bool _isIndexing;
 
@@ -165,6 +165,8 @@ namespace PitchHUD
         /// </summary>
         private void BuildDirectoryIndexAsync()
         {
+            // The folder this run was started for. RequestReindex changes _facesDir while it runs.
+            var pasta = _facesDir;
             try
             {
                 // Takes the cached folder list when it still matches the current root and its
@@ -173,7 +175,6 @@ namespace PitchHUD
                 if (lidas != null)
                 {
                     _searchDirectories = lidas;
-                    _indexReady = true;
                     Plugin.Log.LogInfo($"[Facepack] {lidas.Count} pastas vindas do cache (sem varrer o disco).");
                 }
                 else
@@ -185,15 +186,15 @@ namespace PitchHUD
                     // folders. Its result is written back to the cache file so later sessions skip
                     // it.
                     _searchDirectories.AddRange(Directory.GetDirectories(_facesDir, "*", SearchOption.AllDirectories));
-                    _indexReady = true;
                     cronometro.Stop();
                     Plugin.Log.LogInfo($"[Facepack] {_searchDirectories.Count} pastas em {cronometro.ElapsedMilliseconds} ms. Guardando para as proximas vezes.");
                     GravarCacheDePastas(_searchDirectories);
                 }
 
-                // Mappings are loaded after _indexReady is already true. Face lookups can
-                // therefore begin before the mapping fallback is available.
+                // Mappings are loaded before _indexReady is set, so no face lookup begins without
+                // the mapping fallback. A list built while the folder changed is not marked ready.
                 CarregarMapeamentos();
+                _indexReady = pasta == _facesDir;
             }
             catch (Exception ex)
             {
@@ -204,6 +205,17 @@ namespace PitchHUD
                 // Runs even when the scan throws, so a later RequestReindex can start a new
                 // attempt.
                 _isIndexing = false;
+                // A RequestReindex made while this run was going started no run of its own: drop
+                // the index file this run may have written and index the new folder now.
+                if (pasta != _facesDir)
+                {
+                    ApagarCache();
+                    if (Directory.Exists(_facesDir))
+                    {
+                        _isIndexing = true;
+                        Task.Run(BuildDirectoryIndexAsync);
+                    }
+                }
             }
         }
 
@@ -456,7 +468,7 @@ namespace PitchHUD
             _indexReady = false;
             LoadedFaceCount = 0;
             // A new index is started only when the folder exists and no index is running. If one
-            // is already running, no further one starts from this call.
+            // is already running, it starts the new one when it ends.
             if (!string.IsNullOrEmpty(_facesDir) && Directory.Exists(_facesDir) && !_isIndexing)
             {
                 _isIndexing = true;
@@ -750,7 +762,7 @@ namespace PitchHUD
         [HideFromIl2Cpp]
         private static void ApplyWeight(VisualElement element, bool negrito)
         {
-            element.style.unityFontStyleAndWeight = FontStyle.BoldAndItalic;
+            element.style.unityFontStyleAndWeight = negrito ? FontStyle.BoldAndItalic : FontStyle.Italic;
         }
 
         [HideFromIl2Cpp]

@@ -3,6 +3,8 @@
  */
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
+using System.Threading.Tasks;
 using System.Text.RegularExpressions;
 using UnityEngine;
 using UnityEngine.UIElements;
@@ -47,6 +49,37 @@ public class LabelTests
         Assert.Equal(DisplayStyle.Flex, game.Find(1001, "CustomPortrait_1001")!.style.display.value);
         Assert.Equal(DisplayStyle.None, game.Find(1002, "CustomPortrait_1002")!.style.display.value);
     }
+
+    /// <summary>
+    /// The faces folder's config.xml is a pipe, so the first scan is held while it reads the
+    /// mappings, and the folder changes then.
+    /// </summary>
+    [Fact]
+    public void FolderChangedWhileTheFirstScanRunsIsIndexedWhenItEnds()
+    {
+        using var game = new Game();
+        string other = Path.Combine(game.Root, "other faces");
+        Directory.CreateDirectory(other);
+        File.Copy(Game.FacePng, Path.Combine(other, "1001.png"));
+        string held = Path.Combine(game.Faces, "config.xml");
+        Assert.Equal(0, mkfifo(held, 0x180));
+        game.Start();
+        var writer = Task.Run(() => new FileStream(held, FileMode.Open, FileAccess.Write));
+        game.RunUntil(() => writer.IsCompleted);
+
+        game.EditConfig("FacesDirectory = " + game.Faces, "FacesDirectory = " + other);
+        game.RunUntil(() => game.Log.Contains("Caches cleared"));
+        using (var stream = writer.Result)
+        {
+            stream.Write("<record/>"u8);
+        }
+        game.LoadMatch(Game.Silva);
+        game.RunUntil(() => game.Find<Image>(1001, "CustomPortrait_1001")?.image != null);
+        Assert.Equal(other, File.ReadAllLines(game.IndexPath)[0]);
+    }
+
+    [DllImport("libc", SetLastError = true)]
+    private static extern int mkfifo(string path, uint mode);
 
     /// <summary>The folder is set only once the label has its portrait, so the face comes after the index.</summary>
     [Fact]
