@@ -41,7 +41,7 @@ namespace PitchHUD
         /// searched at most once until Invalidate clears it. A uid with a face is also in
         /// _faceCache.
         /// </summary>
-        private readonly HashSet<int> _notFound = new HashSet<int>();
+        private readonly HashSet<int> _lookupStarted = new HashSet<int>();
         /// <summary>
         /// Hand-off from the worker tasks in LoadFaceAsync to Update. The workers enqueue raw file
         /// bytes, and Update dequeues them on the main thread, where textures are created.
@@ -497,10 +497,10 @@ namespace PitchHUD
                     Destroy(cached);
                 }
             }
-            // Clearing _notFound together with the cache lets every uid be searched again in the
-            // next match, including those that had no file.
+            // Clearing _lookupStarted together with the cache lets every uid be searched again in
+            // the next match, including those that had no file.
             _faceCache.Clear();
-            _notFound.Clear();
+            _lookupStarted.Clear();
             _uidsOnPitch.Clear();
             // Label records are keyed by element pointers that belong to the old match, so they
             // are all discarded.
@@ -1330,7 +1330,7 @@ namespace PitchHUD
                             // The image stays hidden until the face is decoded. The resulting
                             // forced full pass then shows it through the branch below.
                             portraitImg.style.display = DisplayStyle.None;
-                            if (!_notFound.Contains(uid)) LoadFaceAsync(uid);
+                            if (!_lookupStarted.Contains(uid)) LoadFaceAsync(uid);
                         }
                     }
                     else if (_faceCache.ContainsKey(uid))
@@ -1343,7 +1343,7 @@ namespace PitchHUD
                         // Made before the index was ready, so the face was never searched for, or
                         // a reindex destroyed its texture: hidden until the face is found again.
                         portraitImg.style.display = DisplayStyle.None;
-                        if (!_notFound.Contains(uid)) LoadFaceAsync(uid);
+                        if (!_lookupStarted.Contains(uid)) LoadFaceAsync(uid);
                     }
                 }
                 else
@@ -1357,7 +1357,7 @@ namespace PitchHUD
                     else
                     {
                         portrait.style.display = DisplayStyle.None;
-                        if (!_notFound.Contains(uid)) LoadFaceAsync(uid);
+                        if (!_lookupStarted.Contains(uid)) LoadFaceAsync(uid);
                     }
                     // Inserting at index 0 puts the portrait to the left of the accent bar and
                     // text column.
@@ -1396,11 +1396,11 @@ namespace PitchHUD
         private void LoadFaceAsync(int id)
         {
             // Until the index is ready the uid is not marked, so a later pass requests it again.
-            if (!_indexReady || _searchDirectories == null || _notFound.Contains(id)) return;
+            if (!_indexReady || _searchDirectories == null || _lookupStarted.Contains(id)) return;
 
             // The uid is marked before the task starts, so repeated passes cannot start a second
             // search for it.
-            _notFound.Add(id);
+            _lookupStarted.Add(id);
             Task.Run(() =>
             {
                 try
