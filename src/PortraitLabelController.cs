@@ -917,10 +917,10 @@ namespace PitchHUD
             // own margins already separate the distance from the percentage.
             statsLabel.style.marginLeft = (!PluginConfig.PassRing && mostraDistancia && mostraPasses)
                 ? PluginConfig.EffectiveStatsFontSize * 0.5f : 0f;
-            string stats2 = BuildStatsText(mostraPasses, percentual);
-            if (stats2.Length > 0)
+            string statsText = BuildStatsText(mostraPasses, percentual);
+            if (statsText.Length > 0)
             {
-                statsLabel.text = stats2;
+                statsLabel.text = statsText;
                 EstilizarEstatistica(statsLabel);
                 statsLabel.style.display = DisplayStyle.Flex;
             }
