@@ -1266,9 +1266,6 @@ namespace PitchHUD
                     continue; // nao mudou nada: nao mexe no elemento
                 }
 
-                // Portrait size and shape are restyled only after a config change. Updates caused
-                // by the player or stats changing leave them as they are.
-                bool recarregarFonte = trocouConfig;
                 state.Uid = uid;
                 state.Revision = PluginConfig.Revision;
                 state.Name = name;
@@ -1312,7 +1309,9 @@ namespace PitchHUD
                 string expectedName = "CustomPortrait_" + uid;
                 if (portraitImg != null)
                 {
-                    if (recarregarFonte)
+                    // Portrait size and shape are restyled only after a config change. Updates
+                    // caused by the player or stats changing leave them as they are.
+                    if (trocouConfig)
                     {
                         ApplyPortraitStyle(portraitImg);
                     }
